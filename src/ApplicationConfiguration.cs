@@ -5,7 +5,6 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         // Per-monitor DPI awareness keeps screen bounds in the same physical pixels as the
-        // captured bitmaps.
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // captured bitmaps; net48 sets it from App.config's DpiAwareness key.
     }
 }

@@ -8,12 +8,13 @@ internal sealed class HotKeys : NativeWindow, IDisposable
 {
     public event Action<ActionKind>? Pressed;
     private readonly HashSet<int> registered = [];
+    private static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
 
     /// <summary>
     /// Parent -3 makes this a message-only window, which needs no visible form to receive hotkey
-    /// messages.
+    /// messages. Mono's X11 driver has no such parent, so there it is a top-level window never shown.
     /// </summary>
-    public HotKeys() => CreateHandle(new() { Caption = "JetSS.HotKeys", Parent = new IntPtr(-3) });
+    public HotKeys() => CreateHandle(new() { Caption = "JetSS.HotKeys", Parent = Mono ? IntPtr.Zero : new IntPtr(-3) });
     public bool Register(ActionKind kind, Shortcut shortcut)
     {
         // Any earlier binding for this action is removed first, so re-registering with a new
@@ -40,5 +41,9 @@ internal sealed class HotKeys : NativeWindow, IDisposable
     /// 786 is the hotkey message; ids that do not match an ActionKind are ignored.
     /// </summary>
     protected override void WndProc(ref Message m) { if (m.Msg == 786 && Enum.IsDefined(typeof(ActionKind), m.WParam.ToInt32())) Pressed?.Invoke((ActionKind)m.WParam.ToInt32()); base.WndProc(ref m); }
-    public void Dispose() { Suspend(); DestroyHandle(); }
+    /// <summary>
+    /// Mono's DestroyHandle takes every window for a control's and throws; there the window is only
+    /// released, and goes with the process.
+    /// </summary>
+    public void Dispose() { Suspend(); if (Mono) ReleaseHandle(); else DestroyHandle(); }
 }

@@ -14,6 +14,7 @@ public sealed record WindowTarget(IntPtr Handle, string Title)
 
 internal static class Native
 {
+    internal const uint MOD_ALT = 0x0001, MOD_CONTROL = 0x0002, MOD_SHIFT = 0x0004, WDA_EXCLUDEFROMCAPTURE = 0x0011;
     internal delegate bool EnumProc(IntPtr hwnd, IntPtr value);
     [StructLayout(LayoutKind.Sequential)] internal struct RECT { public int Left, Top, Right, Bottom; public readonly Rectangle Rectangle => Rectangle.FromLTRB(Left, Top, Right, Bottom); }
 
