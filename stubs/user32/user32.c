@@ -125,7 +125,7 @@ BOOL IsIconic(void *hwnd)
     if (!enter()) return 0;
     Atom state = XInternAtom(display, "WM_STATE", False);
     int iconic = XGetWindowProperty(display, (Window)hwnd, state, 0, 1, False, state, &type, &format, &count, &after, &data) == Success
-        && succeeded() && data && count == 1 && format == 32 && *(long *)data == IconicState;
+        && data && count == 1 && format == 32 && *(long *)data == IconicState;
     if (data) XFree(data);
     leave();
     return iconic;
@@ -146,7 +146,6 @@ int GetWindowText(void *hwnd, WCHAR *text, int max)
         data = NULL;
         XGetWindowProperty(display, (Window)hwnd, XA_WM_NAME, 0, 1024, False, AnyPropertyType, &type, &format, &count, &after, &data);
     }
-    succeeded();
     for (unsigned long i = 0; data && format == 8 && i < count && length < max - 1;)
     {
         unsigned int c = data[i++];
@@ -183,7 +182,6 @@ unsigned int GetWindowThreadProcessId(void *hwnd, unsigned int *pid)
     if (XResQueryClientIds(display, 1, &spec, &count, &values) == Success && succeeded())
         for (long i = 0; i < count && found == -1; i++) found = XResGetClientPid(&values[i]);
     if (values) XResClientIdsDestroy(count, values);
-    succeeded();
     leave();
     if (found == -1) return 0;
     if (pid) *pid = (unsigned int)found;
