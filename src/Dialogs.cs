@@ -65,7 +65,7 @@ internal sealed class RegionSelector : Form
     protected override void OnMouseUp(MouseEventArgs e)
     {
         Capture = false;
-        this.start = null;
+        start = null;
         // Selections under 16 pixels on either side are ignored, and the overlay stays open for
         // another drag.
         if (selection.Width < 16 || selection.Height < 16) return;
@@ -183,13 +183,13 @@ internal sealed class SettingsDialog : Form
         // A lone modifier press is swallowed, and recording keeps waiting for a real key.
         if (key is Keys.ControlKey or Keys.ShiftKey or Keys.Menu or Keys.LWin or Keys.RWin) return true;
         uint modifiers = 0;
-        // Modifier bits are Ctrl 0x0002, Alt 0x0001 and Shift 0x0004. For example, Ctrl+Shift
-        // gives 0x0006.
-        if (keyData.HasFlag(Keys.Control)) modifiers |= 0x0002;
-        if (keyData.HasFlag(Keys.Alt)) modifiers |= 0x0001;
-        if (keyData.HasFlag(Keys.Shift)) modifiers |= 0x0004;
+        // Each held modifier adds its hotkey flag. For example, Ctrl+Shift gives MOD_CONTROL |
+        // MOD_SHIFT.
+        if (keyData.HasFlag(Keys.Control)) modifiers |= Native.MOD_CONTROL;
+        if (keyData.HasFlag(Keys.Alt)) modifiers |= Native.MOD_ALT;
+        if (keyData.HasFlag(Keys.Shift)) modifiers |= Native.MOD_SHIFT;
         // Combinations without Ctrl or Alt, such as Shift+A, are ignored and recording continues.
-        if ((modifiers & (0x0002 | 0x0001)) == 0) return true;
+        if ((modifiers & (Native.MOD_CONTROL | Native.MOD_ALT)) == 0) return true;
         var shortcut = new Shortcut(modifiers, key);
         // Ending recording first re-registers the old bindings before the new one is tried.
         CancelRecord();
